@@ -28,8 +28,7 @@ services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessag
 }));
 
 // AddCelum logs through the locator while services are still being configured, as in the host.
-var configuring = services.BuildServiceProvider();
-ServiceLocator.Current = configuring;
+ServiceLocator.Current = services.BuildServiceProvider();
 services.AddCelum(new CelumSettings(Setting("USERNAME") ?? "", Setting("PASSWORD") ?? "", Setting("ADDRESS") ?? "",
     Number("ROOT_NODE_ID"), Number("DOWNLOAD_FORMAT_ID") ?? 1, Number("NORMALIZED_FORMAT_ID")));
 ServiceLocator.Current = services.BuildServiceProvider();
