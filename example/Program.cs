@@ -27,8 +27,6 @@ services.ConfigureHttpClientDefaults(client => client.ConfigurePrimaryHttpMessag
     ServerCertificateCustomValidationCallback = (request, _, _, _) => request.RequestUri!.IsLoopback
 }));
 
-// AddCelum logs through the locator while services are still being configured, as in the host.
-ServiceLocator.Current = services.BuildServiceProvider();
 services.AddCelum(new CelumSettings(Setting("USERNAME") ?? "", Setting("PASSWORD") ?? "", Setting("ADDRESS") ?? "",
     Number("ROOT_NODE_ID"), Number("DOWNLOAD_FORMAT_ID") ?? 1, Number("NORMALIZED_FORMAT_ID")));
 ServiceLocator.Current = services.BuildServiceProvider();

@@ -121,7 +121,7 @@ namespace AdaptiveImages.Celum
                         // form Collection 12.
                         return new CelumImageProviderOption
                         {
-                            Id = $"celum_collection_{collection.Id}",
+                            Id = $"{Name}_collection_{collection.Id}",
                             DisplayName = collection.Name?.Default ?? $"Collection {collection.Id}",
                             Capabilities = ImageProviderOptionCapability.Search | ImageProviderOptionCapability.Limit,
                             Collection = collection,

@@ -19,16 +19,20 @@ public static class ServiceCollectionExtensions
 
     public static IServiceCollection AddCelum(this IServiceCollection services, CelumSettings settings)
     {
-        if (!settings.RootNodeId.HasValue)
-        {
-            // This is only a warning: without a root, the provider builds its tree from all
-            // top-level collections.
-            _logger.Service.LogWarning("No root node ID set for Celum integration. Retrieving all root-level collections can be very time-consuming.");
-        }
-        
         services.AddSingleton<AssetService>();
         services.AddSingleton<CollectionService>();
-        services.AddSingleton(settings);
+        // The service locator is not built during registration, so the warning is logged when the
+        // settings are first resolved.
+        services.AddSingleton(_ =>
+        {
+            if (!settings.RootNodeId.HasValue)
+            {
+                // This is only a warning: without a root, the provider builds its tree from all
+                // top-level collections.
+                _logger.Service.LogWarning("No root node ID set for Celum integration. Retrieving all root-level collections can be very time-consuming.");
+            }
+            return settings;
+        });
 
         void SetupHttpClient(HttpClient client)
         {

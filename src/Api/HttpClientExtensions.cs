@@ -46,9 +46,10 @@ internal static class HttpClientExtensions
     
     public static async Task<T> Get<T>(this HttpClient httpClient, string url) where T : new()
     {
-        // The body is read whatever the status code is. A JSON null gives a new T, and malformed
-        // JSON throws.
+        // A non-success status throws HttpRequestException before the body is read. A JSON null
+        // gives a new T, and malformed JSON throws.
         var response = await httpClient.GetAsync(url);
+        response.EnsureSuccessStatusCode();
         var content = await response.Content.ReadAsStringAsync();
 
         var result = JsonSerializer.Deserialize<T>(content, _jsonSerializerOptions);

@@ -122,8 +122,8 @@ namespace AdaptiveImages.Celum.Legacy
 
                             // A failed request or an empty tree yields one search-only option
                             // without the Listing capability, so SearchAsync will demand criteria
-                            // for it. This fallback is cached like a real tree, so a transient
-                            // failure persists until the entry expires.
+                            // for it. After a failed request the fallback is not cached, so the
+                            // next read retries.
                             if (rootNode?.Nodes?.Any() != true)
                             {
                                 importProviders =
@@ -165,8 +165,9 @@ namespace AdaptiveImages.Celum.Legacy
                             _logger.Debug($"Adding {importProviders.Count} Celum nodes to the cache...");
                             // The expiry is sliding, so each cache hit pushes eviction another 120
                             // minutes out.
-                            this.Cache.Insert(cacheKey, importProviders,
-                                new CacheEvictionPolicy(TimeSpan.FromMinutes(120), CacheTimeoutType.Sliding));
+                            if (rootNode != null)
+                                this.Cache.Insert(cacheKey, importProviders,
+                                    new CacheEvictionPolicy(TimeSpan.FromMinutes(120), CacheTimeoutType.Sliding));
                         }
                     }
 
@@ -254,12 +255,13 @@ namespace AdaptiveImages.Celum.Legacy
 
             var asset = await AssetService.GetAssetAsync(int.Parse(id));
 
-            binaryData = await ConvertNonTransparentTiffOrPngToJpeg(asset, binaryData);
+            var convertedData = await ConvertNonTransparentTiffOrPngToJpeg(asset, binaryData);
 
             return new ImageProviderAssetData()
             {
-                Bytes = binaryData,
-                MimeType = CelumMimeTypeHelper.GetMimeType(asset?.FileInformation?.Filename),
+                Bytes = convertedData,
+                // Re-encoded bytes are JPEG whatever the original filename says.
+                MimeType = convertedData != binaryData ? "image/jpeg" : CelumMimeTypeHelper.GetMimeType(asset?.FileInformation?.Filename),
             };
         }
 

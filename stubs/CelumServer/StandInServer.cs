@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Celum content API: the collection and asset routes the provider calls, computed
  * from library.json in a folder, over HTTPS with Basic credentials and a self-signed certificate
- * made at start; the files themselves are served over plain http on a second port.
+ * made at start, and errors answered with a JSON message; the files themselves are served over plain
+ * http on a second port.
  */
 using System.Net;
 using System.Security.Cryptography;
@@ -41,6 +42,7 @@ public static class StandInServer
             if (context.Connection.LocalPort == apiPort && context.Request.Headers.Authorization != credentials)
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                await context.Response.WriteAsJsonAsync(new { message = "Bad credentials" });
                 return;
             }
             await next();
@@ -97,7 +99,7 @@ public static class StandInServer
         });
 
         api.MapGet("/collections/{id:int}", (int id) =>
-            CollectionById(id) is { } c ? Results.Ok(CollectionJson(c)) : Results.NotFound());
+            CollectionById(id) is { } c ? Results.Ok(CollectionJson(c)) : Results.NotFound(new { message = "No such collection" }));
 
         api.MapPost("/assets/search", (JsonElement request) =>
         {
@@ -127,13 +129,13 @@ public static class StandInServer
         });
 
         api.MapGet("/assets/{id:int}", (int id) =>
-            library.Assets.FirstOrDefault(a => a.Id == id) is { } a ? Results.Ok(AssetJson(a)) : Results.NotFound());
+            library.Assets.FirstOrDefault(a => a.Id == id) is { } a ? Results.Ok(AssetJson(a)) : Results.NotFound(new { message = "No such asset" }));
 
         // Format 1 is the original file; another format gives the asset's rendition in it, or an empty url.
         api.MapGet("/assets/{id:int}/download", (int id, int downloadFormatId) =>
         {
             if (library.Assets.FirstOrDefault(a => a.Id == id) is not { } asset)
-                return Results.NotFound();
+                return Results.NotFound(new { message = "No such asset" });
             var file = downloadFormatId == 1 ? asset.File : asset.Renditions?.GetValueOrDefault(downloadFormatId);
             return Results.Ok(new { url = file == null ? "" : FileLink(file), filename = file ?? asset.File });
         });

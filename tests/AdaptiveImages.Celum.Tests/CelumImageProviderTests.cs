@@ -84,6 +84,7 @@ public class CelumImageProviderTests(CelumServerFixture server) : IClassFixture<
 
         Assert.EndsWith("/files/blueprint.jpg", await provider.GetUrlAsync("13"));
         Assert.Equal("", await provider.GetUrlAsync("11"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => provider.GetUrlAsync("999"));
     }
 
     [Fact]

@@ -89,7 +89,8 @@ public sealed class CelumServerFixture : IAsyncLifetime
         {
             ServerCertificateCustomValidationCallback = (request, _, _, _) => request.RequestUri!.IsLoopback
         }));
-        ServiceLocator.Current = services.BuildServiceProvider();
+        // As in the host, the service locator holds no container while services are registered.
+        ServiceLocator.Current = null;
         services.AddCelum(new CelumSettings("user", password, $"127.0.0.1:{apiPort}/", rootNodeId, downloadFormatId, normalizedDownloadFormatId));
         ServiceLocator.Current = services.BuildServiceProvider();
         return ImageProviderFactory.Instance["celum"];
