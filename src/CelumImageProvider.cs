@@ -111,7 +111,7 @@ namespace AdaptiveImages.Celum
                         children?.Insert(0, new CelumImageProviderOption
                         {
                             Id = $"{Name}_collection_{collection.Id}_all",
-                            DisplayName = $"📂",
+                            DisplayName = "📂",
                             Capabilities = ImageProviderOptionCapability.Search | ImageProviderOptionCapability.Limit,
                             Collection = collection,
                             SearchResultPageSize = _addonSettings.Service.MaxSearchResultSize
@@ -150,9 +150,7 @@ namespace AdaptiveImages.Celum
                     }
                     else
                     {
-                        var optionList = new List<IImageProviderOption>();
-                        optionList.AddRange(rootNodes.Select(CreateOption));
-                        options = optionList;
+                        options = rootNodes.Select(CreateOption).ToList();
 
                         if (rootCollection != null)
                         {

@@ -48,7 +48,7 @@ internal class CollectionService
 			_logger.LogWarning("Retrieving all collections as no parent was specified. This is potentially *very* time-consuming.");
         }
 
-        var sb = new StringBuilder($"collections?sort=name,asc");
+        var sb = new StringBuilder("collections?sort=name,asc");
         if (recursive)
         {
             sb.Append("&recursive=true");
