@@ -31,8 +31,8 @@ namespace AdaptiveImages.Celum.Legacy
         /// Injected resolves the service from the service locator when Service is first read, so
         /// the constructor needs only the settings.
         /// </summary>
-        private Injected<CoraAssetService> _coraService;
-        private CoraAssetService AssetService => _coraService.Service;
+        private Injected<CoraAssetService> _assetService;
+        private CoraAssetService AssetService => _assetService.Service;
 
         private Injected<CoraNodeService> _nodeService;
         private CoraNodeService NodeService => _nodeService.Service;
@@ -95,24 +95,24 @@ namespace AdaptiveImages.Celum.Legacy
                     var cacheKey = "image_provider_options_" + Name;
 
                     // Try without lock first
-                    if (this.Cache.TryGet(cacheKey, ReadStrategy.Wait, out List<IImageProviderOption> importProviders))
-                        return importProviders;
+                    if (this.Cache.TryGet(cacheKey, ReadStrategy.Wait, out List<IImageProviderOption> providerOptions))
+                        return providerOptions;
 
                     // Only one thread at a time on this instance runs the rebuild below.
                     lock (this)
                     {
-                        if (importProviders == null || !importProviders.Any())
+                        if (providerOptions == null || !providerOptions.Any())
                         {
                             _logger.Debug("Retrieving nodes through the legacy Celum API...");
 
                             // Retrieve all nodes
-                            NodeList rootNode = null;
+                            NodeList rootNodes = null;
                             try
                             {
                                 // Blocks on the async call because a property getter cannot await.
-                                // A failure is logged and leaves rootNode null, which falls
+                                // A failure is logged and leaves rootNodes null, which falls
                                 // through to the search-only option.
-                                rootNode = NodeService.GetAllNodes(CelumSettings.RootNodeId).GetAwaiter().GetResult();
+                                rootNodes = NodeService.GetAllNodes(CelumSettings.RootNodeId).GetAwaiter().GetResult();
                             }
                             catch (Exception ex)
                             {
@@ -124,9 +124,9 @@ namespace AdaptiveImages.Celum.Legacy
                             // without the Listing capability, so SearchAsync will demand criteria
                             // for it. After a failed request the fallback is not cached, so the
                             // next read retries.
-                            if (rootNode?.Nodes?.Any() != true)
+                            if (rootNodes?.Nodes?.Any() != true)
                             {
-                                importProviders =
+                                providerOptions =
                                 [
                                     new LegacyCelumImageProviderOption()
                                     {
@@ -141,13 +141,13 @@ namespace AdaptiveImages.Celum.Legacy
                                 // With a root configured, GetAllNodes wraps the single returned
                                 // node in a one-element list. Its children become the top-level
                                 // options, preceded by a 🏠 entry that lists the root itself.
-                                var selectedRootNode = rootNode.Nodes.First();
+                                var selectedRootNode = rootNodes.Nodes.First();
                                 // This exception is caught below and becomes the error option,
                                 // which is not cached.
                                 if (selectedRootNode == null || selectedRootNode.Id != CelumSettings.RootNodeId)
                                     throw new Exception("Failed to retrieve configured root node");
-                                importProviders = selectedRootNode.Children?.Select(CreateProviderOption).ToList() ?? new(0);
-                                importProviders.Insert(0, new LegacyCelumImageProviderOption()
+                                providerOptions = selectedRootNode.Children?.Select(CreateProviderOption).ToList() ?? new(0);
+                                providerOptions.Insert(0, new LegacyCelumImageProviderOption()
                                 {
                                     Id = $"{Name}_collection_{selectedRootNode.Id}_all",
                                     DisplayName = "🏠 " + selectedRootNode.GetName(),
@@ -159,19 +159,19 @@ namespace AdaptiveImages.Celum.Legacy
                             {
                                 // RootNodeId is null, zero or negative here, and each returned
                                 // top-level node becomes an option.
-                                importProviders = rootNode.Nodes.Select(CreateProviderOption).ToList();
+                                providerOptions = rootNodes.Nodes.Select(CreateProviderOption).ToList();
                             }
 
-                            _logger.Debug($"Adding {importProviders.Count} Celum nodes to the cache...");
+                            _logger.Debug($"Adding {providerOptions.Count} Celum nodes to the cache...");
                             // The expiry is sliding, so each cache hit pushes eviction another 120
                             // minutes out.
-                            if (rootNode != null)
-                                this.Cache.Insert(cacheKey, importProviders,
+                            if (rootNodes != null)
+                                this.Cache.Insert(cacheKey, providerOptions,
                                     new CacheEvictionPolicy(TimeSpan.FromMinutes(120), CacheTimeoutType.Sliding));
                         }
                     }
 
-                    return importProviders;
+                    return providerOptions;
                 }
                 catch (Exception ex)
                 {
@@ -299,7 +299,7 @@ namespace AdaptiveImages.Celum.Legacy
         }
 
         public async Task<IList<IImageProviderAsset>> SearchAsync(string criteria,
-            IEnumerable<IImageProviderOption> options = null, int? searchResultPage = new int?())
+            IEnumerable<IImageProviderOption> options = null, int? searchResultPage = null)
         {
             // Get applicable option
             var option = options?.LastOrDefault() as ImageProviderOption ?? throw new ArgumentException("No provider option specified");

@@ -40,8 +40,7 @@ namespace AdaptiveImages.Celum.Legacy.Api.Asset
         {
             int? GetIntFileProperty(string name) => int.TryParse(FileProperties?.FirstOrDefault(x => x.Name?.Equals(name, StringComparison.InvariantCultureIgnoreCase) ?? false)?.Value, out int value) ? value : null;
 
-            var imageProviderAsset =
-                new ImageProviderAsset
+            return new ImageProviderAsset
                 {
                     Id = this.Id.ToString(),
                     Provider = provider.Name,
@@ -53,7 +52,6 @@ namespace AdaptiveImages.Celum.Legacy.Api.Asset
                     Height = GetIntFileProperty("height") ?? 0,
                     Description = this.InformationFieldValues?.Description.GetDescription(),
                 };
-            return imageProviderAsset;
         }
     }
 }
